@@ -9,8 +9,6 @@ using T.Toolkit.Wpf;
 
 namespace T.Portable.Controls
 {
-    public enum LinkKind { Input, Output }
-
     /// <summary>
     /// One row per configurable value. Get and Set reach the owner's field, so the link string
     /// lives in the control, not here.
