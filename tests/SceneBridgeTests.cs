@@ -43,6 +43,12 @@ namespace T.Portable.Controls
             return ObjectReference.ParseObject(tag).GetValueAsync().Result;
         }
 
+        // A tag value that cannot be read, as when the host fails to read a tag.
+        private sealed class Unreadable
+        {
+            public override string ToString() { throw new InvalidOperationException("unreadable"); }
+        }
+
         private void Start()
         {
             _bridge.StartRuntime(new TKAsyncAction(_bridge.HandleTagEvent));
@@ -75,8 +81,8 @@ namespace T.Portable.Controls
         [Fact]
         public async Task StartRuntime_PushesLiterals_ThenChangedTagValues()
         {
-            string speed = NewTag();
-            Bridge(Link("HourOfDay", "hour", LinkKind.Input, "10"), Link("WindSpeed", "windSpeed", LinkKind.Input, speed));
+            string speed = NewTag(), pitch = NewTag();
+            Bridge(Link("HourOfDay", "hour", LinkKind.Input, "10"), Link("WindSpeed", "windSpeed", LinkKind.Input, speed), Link("Pitch", "pitch", LinkKind.Input, pitch));
 
             Start();
             Assert.Equal(1, _host.Resumes);
@@ -90,6 +96,13 @@ namespace T.Portable.Controls
             await ObjectReference.ParseObject(speed).SetValueAsync(double.NaN);
             await ObjectReference.ParseObject(speed).SetValueAsync("7");
             Assert.Equal(2, _host.Pushes.Count);
+
+            // A pass that fails on a later link pushes nothing; the next pass still sends the
+            // earlier link's new value.
+            await ObjectReference.ParseObject(pitch).SetValueAsync(new Unreadable());
+            await ObjectReference.ParseObject(speed).SetValueAsync(8);
+            await ObjectReference.ParseObject(pitch).SetValueAsync(3);
+            Assert.Equal(new Dictionary<string, object> { { "windSpeed", 8.0 }, { "pitch", 3.0 } }, _host.Pushes[2]);
         }
 
         [Fact]

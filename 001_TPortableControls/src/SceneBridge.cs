@@ -166,11 +166,12 @@ namespace T.Portable.Controls
 
         public async Task HandleTagEvent()
         {
-            // Any exception aborts the whole pass. Values gathered so far are not pushed, and the
-            // error is only logged.
+            // Any exception aborts the whole pass. Values gathered so far are not pushed, nor kept
+            // as LastIn, so the next pass sends them; the error is only logged.
             try
             {
                 Dictionary<string, object> d = new Dictionary<string, object>();
+                Dictionary<SceneLink, object> sent = new Dictionary<SceneLink, object>();
                 foreach (SceneLink l in _links())
                 {
                     if (l.Kind != LinkKind.Input || l.Run == null) continue;
@@ -179,10 +180,11 @@ namespace T.Portable.Controls
                     if (r == null) continue;
                     // Boxed doubles compare by value here, so an unchanged 9.0 is not resent.
                     if (Equals(r, l.LastIn)) continue; // evita redundantes
-                    l.LastIn = r;
+                    sent[l] = r;
                     d[l.Key] = r;
                 }
                 if (d.Count > 0) _host.Push(d);
+                foreach (KeyValuePair<SceneLink, object> s in sent) s.Key.LastIn = s.Value;
             }
             catch (Exception ex) { WK.ExceptionLog(ex, null); }
         }

@@ -685,6 +685,7 @@ namespace T.Portable.Controls
       try
       {
         var values = new Dictionary<string, object>();
+        var sent = new Dictionary<SceneLink, object>();
         foreach (SceneLink l in _links())
         {
           if (l.Kind != LinkKind.Input || l.Run == null) continue;
@@ -695,14 +696,17 @@ namespace T.Portable.Controls
           // Only changed values are pushed. LastIn is reset by Dispose, so the next run pushes
           // everything again.
           if (object.Equals(v, l.LastIn)) continue;
-          l.LastIn = v;
+          sent[l] = v;
           values[l.Key] = v;
         }
         if (values.Count > 0) _host.Push(values);
+        // LastIn changes only once the values are pushed.
+        foreach (var s in sent) s.Key.LastIn = s.Value;
       }
       catch (Exception ex)
       {
-        // An exception in any read is logged, and nothing from that call is pushed.
+        // An exception in any read is logged, and nothing from that call is pushed or kept as
+        // LastIn, so the next call sends it.
         WK.ExceptionLog(ex, null);
       }
     }

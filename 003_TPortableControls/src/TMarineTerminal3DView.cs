@@ -316,17 +316,20 @@ namespace T.Portable.Controls {
         public async Task HandleTagEvent() {
             try {
                 // All values are collected and pushed once at the end, so an exception while
-                // reading one link means nothing from this pass reaches the scene.
+                // reading one link means nothing from this pass reaches the scene. LastIn is only
+                // set after the push, so the next pass sends those values.
                 var dict = new Dictionary<string, object>();
+                var sent = new Dictionary<SceneLink, object>();
                 foreach (var L in _links()) {
                     if (L.Kind != LinkKind.Input || L.Run == null) continue;
                     var n = Normalize(await L.Run.GetValueAsync());
                     // Only values that changed since the last pass are pushed. A null (unreadable,
                     // NaN or infinite) is skipped and leaves LastIn alone, so the scene keeps
                     // showing the previous value.
-                    if (n != null && !Equals(n, L.LastIn)) { L.LastIn = n; dict[L.Key] = n; }
+                    if (n != null && !Equals(n, L.LastIn)) { sent[L] = n; dict[L.Key] = n; }
                 }
                 if (dict.Count > 0) _host.Push(dict);
+                foreach (var s in sent) s.Key.LastIn = s.Value;
             } catch (System.Exception x) { WK.ExceptionLog(x); }
         }
 

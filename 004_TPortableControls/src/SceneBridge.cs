@@ -177,6 +177,7 @@ namespace T.Portable.Controls
             try
             {
                 var d = new Dictionary<string, object>();
+                var sent = new Dictionary<SceneLink, object>();
                 foreach (var l in _links())
                     if (l.Kind == LinkKind.Input && l.Run != null)
                     {
@@ -184,9 +185,11 @@ namespace T.Portable.Controls
                         object v = Normalize(await l.Run.GetValueAsync());
                         // Only non-null changes are pushed. When a value becomes null, LastIn is
                         // kept and the scene holds its last value.
-                        if (v != null && !Equals(v, l.LastIn)) { l.LastIn = v; d[l.Key] = v; }
+                        if (v != null && !Equals(v, l.LastIn)) { sent[l] = v; d[l.Key] = v; }
                     }
                 if (d.Count > 0) _host.Push(d);
+                // LastIn changes only after the push, so a pass that throws is sent again in full.
+                foreach (var s in sent) s.Key.LastIn = s.Value;
             }
             catch (Exception e) { WK.ExceptionLog(e); }
         }
