@@ -24,7 +24,7 @@ namespace T.Portable.Controls
             VerticalAlignment = VerticalAlignment.Stretch;
             // The holder outlives Shutdown, so values pushed earlier stay in state and are handed
             // to the next scene that gets created.
-            _holder = OpenSilver.Interop.ExecuteJavaScript("({ state: {}, v: null, disposed: false })");
+            _holder = OpenSilver.Interop.ExecuteJavaScript("({ state: {}, v: null, disposed: false, run: 0 })");
             Loaded += OnLoaded;
             SizeChanged += OnSizeChanged;
         }
@@ -65,14 +65,15 @@ namespace T.Portable.Controls
             OpenSilver.Interop.ExecuteJavaScript("$0.disposed = false", _holder);
             object cb = OpenSilver.Interop.CreateJavascriptCallback(new Action<object>(OnJs));
             // Polls every 50 ms, up to 400 tries (about 20 seconds), for the scene scripts; the
-            // loop stops early once Shutdown sets the disposed flag.
+            // loop stops early once Shutdown sets the disposed flag or a later Create starts
+            // another loop.
             OpenSilver.Interop.ExecuteJavaScript(
                 "(function (h, div, cb, scene) {" +
                 "                    div.style.overflow = 'hidden';" +
                 "                    div.style.pointerEvents = 'auto';" +
-                "                    var tries = 0;" +
+                "                    var tries = 0, run = ++h.run;" +
                 "                    (function go() {" +
-                "                        if (h.disposed) return;" +
+                "                        if (h.disposed || h.run !== run) return;" +
                 "                        if (window.THREE && window.FX3D && window.FX3D.scenes && window.FX3D.scenes[scene]) {" +
                 "                            h.v = window.FX3D.create(div, scene, h.state, function (s) { cb(s); });" +
                 "                            cb('ready||');" +

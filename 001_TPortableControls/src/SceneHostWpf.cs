@@ -371,6 +371,9 @@ namespace T.Portable.Controls
             }
             catch (Exception ex)
             {
+                // A browser created before the failure is disposed, so a later load or resume
+                // starts a new one.
+                Release();
                 ShowMessage("The 3D view needs the Microsoft Edge WebView2 Runtime.\n" + ex.Message);
                 try { WK.ExceptionLog(ex, null); }
                 catch { }
