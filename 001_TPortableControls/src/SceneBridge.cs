@@ -212,14 +212,14 @@ namespace T.Portable.Controls
                             if (i <= 0) continue;
                             string k = seg.Substring(0, i);
                             // Only the first '=' splits, so "k=a=b" writes "a=b".
-                            string recross = seg.Substring(i + 1);
+                            string val = seg.Substring(i + 1);
                             foreach (SceneLink l in _links())
                             {
                                 if (l.Kind != LinkKind.Output || l.Key != k || l.Target == null) continue;
                                 // Dedupe runs per link on the raw text, before Normalize.
-                                if (l.LastOut == recross) continue; // redundantes
-                                l.LastOut = recross;
-                                WriteAsync(l.Target, Normalize(recross));
+                                if (l.LastOut == val) continue; // redundantes
+                                l.LastOut = val;
+                                WriteAsync(l.Target, Normalize(val));
                             }
                         }
                         break;

@@ -87,7 +87,7 @@ namespace T.Portable.Controls
             // call.
             if (endInitAlreadyRun) return;
             endInitAlreadyRun = true;
-            WK.EndInit((IPortableControl)this);
+            WK.EndInit(this);
         }
 
         public override bool ShouldSerializeContent()

@@ -397,8 +397,8 @@ namespace T.Portable.Controls {
             // Caches are reset so that after a new StartRuntime every input is pushed again.
             _runtime = false;
             foreach (var L in _links()) {
-                var r = L.Run; WK.Dispose(ref r); L.Run = null;
-                var t = L.Target; WK.Dispose(ref t); L.Target = null;
+                WK.Dispose(ref L.Run); L.Run = null;
+                WK.Dispose(ref L.Target); L.Target = null;
                 L.LastOut = null; L.LastIn = null;
             }
             _host.Shutdown();

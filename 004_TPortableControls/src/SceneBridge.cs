@@ -85,7 +85,7 @@ namespace T.Portable.Controls
             {
                 double d0 = Convert.ToDouble(o, System.Globalization.CultureInfo.InvariantCulture);
                 // NaN and infinities become null, and callers drop them.
-                return double.IsNaN(d0) || double.IsInfinity(d0) ? (object)null : (object)d0;
+                return double.IsNaN(d0) || double.IsInfinity(d0) ? null : (object)d0;
             }
             string s = (Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture) ?? "").Trim();
             // Only one outer pair of quotes is removed.
@@ -275,11 +275,9 @@ namespace T.Portable.Controls
             _runtime = false;
             foreach (var l in _links())
             {
-                ObjectReference run = l.Run;
-                WK.Dispose(ref run);
+                WK.Dispose(ref l.Run);
                 l.Run = null;
-                ObjectReference tgt = l.Target;
-                WK.Dispose(ref tgt);
+                WK.Dispose(ref l.Target);
                 l.Target = null;
                 l.LastOut = null;
                 l.LastIn = null;
